@@ -78,7 +78,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                                 smtpClient.EnableSsl = isSSL;
                                 smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
                                 smtpClient.UseDefaultCredentials = false;
-                                smtpClient.ServicePoint.MaxIdleTime = 1;
+                                if (Type.GetType("Mono.Runtime") == null) smtpClient.ServicePoint.MaxIdleTime = 1;
                                 smtpClient.Credentials = new NetworkCredential(userName_, pass_);
                                 string subject = "";
                                 subject = "Biên bản điện tử số " + dr["SO_HOA_DON"].ToString() + " được gửi từ " + dr["BEN_BAN_TEN_DV"].ToString() + " - MST: " + dr["MA_DV"].ToString();
@@ -328,7 +328,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 {
                     string xmlHoaDon1 = "";
                     string xmlHoaDon2 = "";
-                    string xmlHoaDon3 = "";
+                    string xmlHoaDon3 = SqlHelper.ExecuteDataset(conn, CommandType.Text, "SELECT FILE_REPORT_XML FROM DPHATHANH_KHOITAO_TEMPLATE WHERE DPHATHANH_KHOITAO_TEMPLATEID = @DPHATHANH_KHOITAO_TEMPLATEID", new SqlParameter[] { new SqlParameter("@DPHATHANH_KHOITAO_TEMPLATEID", dataTable.Rows[0]["DPHATHANH_KHOITAO_TEMPLATEID"].ToString()) }).Tables[0].Rows[0]["FILE_REPORT_XML"].ToString();
                     if (dataTable.Rows[0]["NOI_DUNG"] != DBNull.Value)
                     {
                         xmlHoaDon1 = Unzip((byte[])dataTable.Rows[0]["NOI_DUNG"]);

@@ -288,7 +288,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                         if (eHost != "")
                         {
                             smtp.Host = eHost;
-                            smtp.ServicePoint.MaxIdleTime = 1;
+                            if (Type.GetType("Mono.Runtime") == null) smtp.ServicePoint.MaxIdleTime = 1;
                             smtp.EnableSsl = eIsUseSSL;
                             smtp.DeliveryMethod = SmtpDeliveryMethod.Network;
                             smtp.UseDefaultCredentials = false;
@@ -302,7 +302,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                         var inp = new InputObject(
                             IsSendMailWithAsyncMethod,
                             dr, eMailSignature, eEmailSubject, eEmailBody, lstAll__DHOADON_EMAILID, lstErr__DHOADON_EMAILID,
-                            smtp, eFromMail, BccEmail, AppVersion, IsSendChuyenDoi, IsSendPdf, NotSendAttackFile,
+                            smtp, eFromMail, BccEmail, AppVersion, IsSendChuyenDoi, IsSendPdf, !NotSendAttackFile,
                             IsUseQRCode, pathTemplateEmail1, contentTemplateEmail1, contentTemplateEmail1_Subject,
                             templateEmailConfig1, pathTemplateEmail2, contentTemplateEmail2, contentTemplateEmail2_Subject,
                             templateEmailConfig2, conn, exEmailMessage, ClientId_ExEmail, TenantId_ExEmail, ClientSecret_ExEmail

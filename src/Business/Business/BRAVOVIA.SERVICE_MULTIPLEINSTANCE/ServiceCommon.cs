@@ -98,7 +98,7 @@ namespace BRAVOVIA.SERVICE
             try
             {
                 String defaultAppDir = Assembly.GetExecutingAssembly().Location;
-                defaultAppDir = defaultAppDir.Substring(0, defaultAppDir.LastIndexOf("\\"));
+                defaultAppDir = defaultAppDir.Substring(0, defaultAppDir.LastIndexOf(Path.DirectorySeparatorChar));
                 LogInfo("defaultAppDir" + defaultAppDir);
                 String configFileName = System.IO.Path.Combine(defaultAppDir, "config_einvoice_services.xml");
 
@@ -340,7 +340,7 @@ namespace BRAVOVIA.SERVICE
             try
             {
                 String defaultAppDir = Assembly.GetExecutingAssembly().Location;
-                defaultAppDir = defaultAppDir.Substring(0, defaultAppDir.LastIndexOf("\\"));
+                defaultAppDir = defaultAppDir.Substring(0, defaultAppDir.LastIndexOf(Path.DirectorySeparatorChar));
                 String configFileName = System.IO.Path.Combine(defaultAppDir, "config_email_Addresss.xml");
                 DataSet dataSet = new DataSet();
                 dataSet.ReadXml(configFileName);

@@ -1,0 +1,141 @@
+-- Lược đồ CSDL mà dịch vụ gửi email đọc và ghi (T-SQL, chạy được trên SQL Server và trên máy chủ thay thế trong stubs/)
+CREATE TABLE SDONVI (
+    SDONVIID bigint NOT NULL PRIMARY KEY,
+    MA_DV nvarchar(50),
+    TEN_DV nvarchar(500)
+)
+GO
+CREATE TABLE DCONFIG_EMAIL (
+    DCONFIG_EMAILID bigint NOT NULL PRIMARY KEY,
+    MA_DV nvarchar(50),
+    EMAIL_TYPE int,
+    IS_SU_DUNG int,
+    SMTP nvarchar(200),
+    PORT int,
+    EMAIL nvarchar(200),
+    USER_NAME nvarchar(200),
+    PASSWORD nvarchar(200),
+    ENABLE_SSL int,
+    EMAIL_SUBJECT nvarchar(1000),
+    EMAIL_TEMPLATE_DATA nvarchar(max),
+    EMAIL_TEMPLATE_FILE nvarchar(200),
+    TNCN_SUBJECT_HUY nvarchar(1000),
+    TNCN_TEMPLATE_HUY nvarchar(max),
+    TNCN_TEMPLATE_FILE nvarchar(200),
+    BCC_EMAIL nvarchar(1000),
+    SUBJECT_TEMPLATE_BIENBAN nvarchar(1000),
+    EMAIL_SUBJECT_BIENBAN nvarchar(1000),
+    EMAIL_TEMPLATE_DATA_BIENBAN nvarchar(max),
+    EMAIL_TEMPLATE_FILE_BIENBAN nvarchar(200)
+)
+GO
+CREATE TABLE DPHATHANH_KHOITAO_TEMPLATE (
+    DPHATHANH_KHOITAO_TEMPLATEID bigint NOT NULL PRIMARY KEY,
+    FILE_REPORT_XML nvarchar(max),
+    FILE_PREVIEW_DATA1 varbinary(max)
+)
+GO
+CREATE TABLE DHOADON (
+    DHOADONID bigint NOT NULL PRIMARY KEY,
+    GUID_DHOADON nvarchar(50),
+    DPHATHANH_KHOITAO_TEMPLATEID bigint,
+    MA_DV nvarchar(50),
+    BEN_BAN_MA_DV nvarchar(50),
+    BEN_BAN_TEN_DV nvarchar(500),
+    NGUOI_MUA_TEN_DV nvarchar(500),
+    MAU_SO nvarchar(20),
+    KY_HIEU nvarchar(20),
+    SO_HOA_DON nvarchar(20),
+    NGAY_HOA_DON datetime,
+    TONG_TIEN_THANH_TOAN decimal(18,2),
+    MA_LOAI_HOA_DON nvarchar(10),
+    TRANG_THAI_DIEU_CHINH int,
+    MA_QR_CODE nvarchar(1000),
+    MA_XAC_THUC nvarchar(100),
+    IS_A5 int,
+    IS_IN_NGANG int,
+    TRANG_THAI_TRUYEN_NHAN int,
+    THONG_BAO_TRUYEN_NHAN nvarchar(max)
+)
+GO
+-- NOI_DUNG, NOI_DUNG_BANG_KE, NOI_DUNG_TXN: XML đã ký, nén gzip
+CREATE TABLE DHOADON_DIENTU_FILE (
+    DHOADON_DIENTU_FILEID bigint NOT NULL PRIMARY KEY,
+    DHOADONID bigint,
+    NOI_DUNG varbinary(max),
+    NOI_DUNG_BANG_KE varbinary(max),
+    NOI_DUNG_TXN varbinary(max)
+)
+GO
+CREATE TABLE DHOADON_EMAIL (
+    DHOADON_EMAILID bigint NOT NULL PRIMARY KEY,
+    DHOADONID bigint,
+    EMAIL_TO nvarchar(1000),
+    EMAIL_TYPE int,
+    EMAIL_ISSEND int,
+    EMAIL_ERRORSEND nvarchar(max),
+    EMAIL_COUNTSEND int,
+    EMAIL_SENDTIME datetime,
+    NGAY_CAP_NHAT datetime,
+    MAY_CAP_NHAT nvarchar(100),
+    TEN_SERVICE nvarchar(100)
+)
+GO
+CREATE TABLE SBIENBAN_TEMPLATE (
+    SBIENBAN_TEMPLATEID bigint NOT NULL PRIMARY KEY,
+    FILE_REPORT_NAME nvarchar(200),
+    FILE_REPORT_XML nvarchar(max),
+    LOAI_BIEN_BAN int
+)
+GO
+CREATE TABLE DHOADON_BIENBAN (
+    DHOADON_BIENBANID bigint NOT NULL PRIMARY KEY,
+    DHOADONID bigint,
+    SBIENBAN_TEMPLATEID bigint,
+    SO_BIEN_BAN nvarchar(50),
+    NOI_DUNG_XML nvarchar(max),
+    TRANG_THAI_KY int,
+    IS_SENDEMAIL int
+)
+GO
+CREATE TABLE DHOADON_EMAIL_BIENBAN (
+    DHOADON_EMAIL_BIENBANID bigint NOT NULL PRIMARY KEY,
+    DHOADON_BIENBANID bigint,
+    EMAIL_TO nvarchar(1000),
+    EMAIL_ISSEND int,
+    EMAIL_ERRORSEND nvarchar(max),
+    EMAIL_COUNTSEND int,
+    EMAIL_SENDTIME datetime,
+    NGAY_CAP_NHAT datetime,
+    MAY_CAP_NHAT nvarchar(100),
+    TEN_SERVICE nvarchar(100)
+)
+GO
+CREATE TABLE DDKSD_VOI_CQTHUE (
+    DDKSD_VOI_CQTHUEID bigint NOT NULL PRIMARY KEY,
+    MA_DV nvarchar(50),
+    TRANG_THAI_TRUYEN_NHAN int,
+    NGAY_THONG_BAO_THUE_CHAP_NHAN datetime
+)
+GO
+CREATE TABLE DDKSD_VOI_CQTHUE_CHUNGTHUSO (
+    DDKSD_VOI_CQTHUE_CHUNGTHUSOID bigint NOT NULL PRIMARY KEY,
+    DDKSD_VOI_CQTHUEID bigint,
+    SERI nvarchar(100),
+    TU_NGAY datetime,
+    DEN_NGAY datetime
+)
+GO
+-- Hóa đơn truyền nhận lỗi (TRANG_THAI_TRUYEN_NHAN = -1) và chưa gửi (0 hoặc NULL) lên CQT
+CREATE PROCEDURE SP_CanhBao_GuiDuLieu_Email
+AS
+SELECT BEN_BAN_MA_DV,
+    SUM(CASE WHEN TRANG_THAI_TRUYEN_NHAN = -1 THEN 1 ELSE 0 END) AS SL_LOI,
+    SUM(CASE WHEN ISNULL(TRANG_THAI_TRUYEN_NHAN, 0) = 0 THEN 1 ELSE 0 END) AS SL_CHUA_GUI
+FROM DHOADON
+WHERE ISNULL(TRANG_THAI_TRUYEN_NHAN, 0) IN (0, -1)
+GROUP BY BEN_BAN_MA_DV;
+SELECT DHOADONID, TRANG_THAI_TRUYEN_NHAN, THONG_BAO_TRUYEN_NHAN
+FROM DHOADON
+WHERE ISNULL(TRANG_THAI_TRUYEN_NHAN, 0) IN (0, -1);
+GO
