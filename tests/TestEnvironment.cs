@@ -1,0 +1,122 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using BRAVOVIA.SERVICE.COMMON;
+using BRAVOVIA.SERVICE.COMMON.SQL;
+using MimeKit;
+using netDumbster.smtp;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Starts the SQL Server stand-in of stubs/ on a free port with a fresh database made from schema.sql.</summary>
+    public sealed class StandIn : IDisposable
+    {
+        public static string ConnectionString;
+        private readonly Process process;
+
+        public StandIn()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            string server = Path.GetFullPath(Path.Combine(bin, "../../../../stubs/SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll"));
+            process = Process.Start(new ProcessStartInfo("dotnet", "\"" + server + "\" " + port + " \"" + Path.Combine(bin, "schema.sql") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            Assert.Contains("listening", process.StandardOutput.ReadLine());
+            ConnectionString = "Data Source=127.0.0.1," + port + ";Initial Catalog=EINVOICE;User ID=sa;Password=StandIn;";
+        }
+
+        public void Dispose()
+        {
+            process.Kill();
+        }
+    }
+
+    [CollectionDefinition("db")]
+    public class DbCollection : ICollectionFixture<StandIn>
+    {
+    }
+
+    public static class Db
+    {
+        public const string InvoiceXslt = "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:template match=\"/\"><html><body><p>HOA DON SO <xsl:value-of select=\"//SHDon\"/></p><img src=\"picBarCode.png\"/></body></html></xsl:template></xsl:stylesheet>";
+
+        public static int Exec(string sql, params object[] values)
+        {
+            using (SqlConnection conn = new SqlConnection(StandIn.ConnectionString))
+            {
+                return SqlHelper.ExecuteNonQuery(conn, CommandType.Text, sql, values.Select((v, i) => new SqlParameter("@p" + i, v ?? DBNull.Value)).ToArray());
+            }
+        }
+
+        public static DataRow Row(string sql)
+        {
+            using (SqlConnection conn = new SqlConnection(StandIn.ConnectionString))
+            {
+                return SqlHelper.ExecuteDataset(conn, CommandType.Text, sql).Tables[0].Rows.Cast<DataRow>().Single();
+            }
+        }
+
+        public static byte[] Gzip(string text)
+        {
+            MemoryStream output = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(output, CompressionMode.Compress))
+            {
+                byte[] bytes = Encoding.UTF8.GetBytes(text);
+                gzip.Write(bytes, 0, bytes.Length);
+            }
+            return output.ToArray();
+        }
+
+        public static string InvoiceXml(string number)
+        {
+            return "<?xml version=\"1.0\" encoding=\"UTF-8\"?><HDon><DLHDon><TTChung><SHDon>" + number + "</SHDon></TTChung></DLHDon></HDon>";
+        }
+
+        /// <summary>The shipped settings, pointed at the stand-in and the given tax codes.</summary>
+        public static EINVSERVICEConfig Config(string taxCodes)
+        {
+            EINVSERVICEConfig config = new BRAVOVIA.SERVICE.COMMON.Configuration(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config_einvoice_services.xml")).ReadConfig();
+            config.configService.ConnectionString = StandIn.ConnectionString;
+            config.configServiceEmail.TaxCode = taxCodes;
+            return config;
+        }
+
+        /// <summary>A unit (SDONVI) with its DCONFIG_EMAIL row sending to the given SMTP port.</summary>
+        public static void Unit(long id, string taxCode, int smtpPort, string columns = "", params object[] values)
+        {
+            Exec("INSERT INTO SDONVI (SDONVIID, MA_DV, TEN_DV) VALUES (@p0, @p1, N'Công ty Bán')", id, taxCode);
+            Exec("INSERT INTO DCONFIG_EMAIL (DCONFIG_EMAILID, MA_DV, EMAIL_TYPE, IS_SU_DUNG, SMTP, PORT, EMAIL, USER_NAME, PASSWORD, ENABLE_SSL" + columns
+                + ") VALUES (@p0, @p1, 0, 1, '127.0.0.1', @p2, 'hoadon@example.com', 'hoadon@example.com', 'x', 0"
+                + string.Concat(values.Select((v, i) => ", @p" + (i + 3))) + ")", new object[] { id, taxCode, smtpPort }.Concat(values).ToArray());
+        }
+
+        /// <summary>A signed invoice of the seller, with its template, and its pending e-mail.</summary>
+        public static void Invoice(long id, string taxCode, string emailTo, int emailType = 0, int emailIsSend = 0, byte[] noiDung = null, byte[] bangKe = null)
+        {
+            Exec("INSERT INTO DPHATHANH_KHOITAO_TEMPLATE (DPHATHANH_KHOITAO_TEMPLATEID, FILE_REPORT_XML) VALUES (@p0, @p1)", id, InvoiceXslt);
+            Exec("INSERT INTO DHOADON (DHOADONID, GUID_DHOADON, DPHATHANH_KHOITAO_TEMPLATEID, MA_DV, BEN_BAN_MA_DV, BEN_BAN_TEN_DV, MAU_SO, KY_HIEU, SO_HOA_DON, NGAY_HOA_DON, TONG_TIEN_THANH_TOAN, MA_LOAI_HOA_DON, TRANG_THAI_DIEU_CHINH, MA_QR_CODE, MA_XAC_THUC)"
+                + " VALUES (@p0, 'g' + @p0, @p0, @p1, @p1, N'Công ty Bán', '1', 'C26TAA', @p2, '2026-12-05', 1234567.5, '01', 0, 'QR-' + @p2, 'A B&C')", id, taxCode, id.ToString("0000000"));
+            Exec("INSERT INTO DHOADON_DIENTU_FILE (DHOADON_DIENTU_FILEID, DHOADONID, NOI_DUNG, NOI_DUNG_BANG_KE) VALUES (@p0, @p0, @p1, @p2)", id, noiDung ?? Gzip(InvoiceXml(id.ToString("0000000"))), bangKe);
+            Exec("INSERT INTO DHOADON_EMAIL (DHOADON_EMAILID, DHOADONID, EMAIL_TO, EMAIL_TYPE, EMAIL_ISSEND, EMAIL_COUNTSEND) VALUES (@p0, @p0, @p1, @p2, @p3, 0)", id, emailTo, emailType, emailIsSend);
+        }
+
+        public static MimeMessage[] Received(SimpleSmtpServer smtp)
+        {
+            return smtp.ReceivedEmail.Select(m => MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(m.Data)))).ToArray();
+        }
+    }
+}
