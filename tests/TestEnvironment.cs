@@ -11,7 +11,8 @@ using System.Text;
 using BRAVOVIA.SERVICE.COMMON;
 using BRAVOVIA.SERVICE.COMMON.SQL;
 using MimeKit;
-using netDumbster.smtp;
+using System.Collections.Generic;
+using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -48,6 +49,99 @@ namespace Tests
     [CollectionDefinition("db")]
     public class DbCollection : ICollectionFixture<StandIn>
     {
+    }
+
+    /// <summary>
+    /// An in-process SMTP server that keeps what it receives (netDumbster drops every multipart message under Mono).
+    /// Each message gets its envelope recipients in the header X-Rcpt.
+    /// </summary>
+    public sealed class SmtpSink : IDisposable
+    {
+        private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly List<MimeMessage> messages = new List<MimeMessage>();
+
+        public SmtpSink()
+        {
+            listener.Start();
+            new Thread(Accept) { IsBackground = true }.Start();
+        }
+
+        public int Port
+        {
+            get { return ((IPEndPoint)listener.LocalEndpoint).Port; }
+        }
+
+        /// <summary>The messages received so far, waiting up to ten seconds for the expected count.</summary>
+        public MimeMessage[] Received(int expected = 0)
+        {
+            for (int i = 0; i < 100 && messages.Count < expected; i++)
+            {
+                Thread.Sleep(100);
+            }
+            lock (messages)
+            {
+                return messages.OrderBy(m => m.Subject).ToArray();
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
+        }
+
+        private void Accept()
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = listener.AcceptTcpClient();
+                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
+                }
+            }
+            catch (SocketException)
+            {
+            }
+        }
+
+        private void Serve(TcpClient client)
+        {
+            using (client)
+            {
+                StreamReader reader = new StreamReader(client.GetStream(), Latin1);
+                StreamWriter writer = new StreamWriter(client.GetStream(), Latin1) { AutoFlush = true, NewLine = "\r\n" };
+                writer.WriteLine("220 sink");
+                List<string> recipients = new List<string>();
+                for (string line = reader.ReadLine(); line != null && !line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase); line = reader.ReadLine())
+                {
+                    if (line.StartsWith("RCPT TO:", StringComparison.OrdinalIgnoreCase))
+                    {
+                        recipients.Add(line.Substring(8).Trim(' ', '<', '>'));
+                    }
+                    if (!line.Equals("DATA", StringComparison.OrdinalIgnoreCase))
+                    {
+                        writer.WriteLine("250 ok");
+                        continue;
+                    }
+                    writer.WriteLine("354 go");
+                    StringBuilder data = new StringBuilder();
+                    for (line = reader.ReadLine(); line != "."; line = reader.ReadLine())
+                    {
+                        data.Append(line.StartsWith("..") ? line.Substring(1) : line).Append("\r\n");
+                    }
+                    MimeMessage message = MimeMessage.Load(new MemoryStream(Latin1.GetBytes(data.ToString())));
+                    message.Headers.Add("X-Rcpt", string.Join(",", recipients));
+                    recipients.Clear();
+                    lock (messages)
+                    {
+                        messages.Add(message);
+                    }
+                    writer.WriteLine("250 ok");
+                }
+                writer.WriteLine("221 bye");
+            }
+        }
     }
 
     public static class Db
@@ -114,9 +208,24 @@ namespace Tests
             Exec("INSERT INTO DHOADON_EMAIL (DHOADON_EMAILID, DHOADONID, EMAIL_TO, EMAIL_TYPE, EMAIL_ISSEND, EMAIL_COUNTSEND) VALUES (@p0, @p0, @p1, @p2, @p3, 0)", id, emailTo, emailType, emailIsSend);
         }
 
-        public static MimeMessage[] Received(SimpleSmtpServer smtp)
+        public static string[] AttachmentNames(MimeMessage message)
         {
-            return smtp.ReceivedEmail.Select(m => MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(m.Data)))).ToArray();
+            return message.Attachments.OfType<MimePart>().Select(a => a.FileName).OrderBy(n => n).ToArray();
+        }
+
+        public static byte[] Attachment(MimeMessage message, string fileName)
+        {
+            MemoryStream content = new MemoryStream();
+            message.Attachments.OfType<MimePart>().Single(a => a.FileName == fileName).Content.DecodeTo(content);
+            return content.ToArray();
+        }
+
+        public static string[] ZipEntries(byte[] zip)
+        {
+            using (Ionic.Zip.ZipFile file = Ionic.Zip.ZipFile.Read(new MemoryStream(zip)))
+            {
+                return file.Entries.Select(e => e.FileName).OrderBy(n => n).ToArray();
+            }
         }
     }
 }
