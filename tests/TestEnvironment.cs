@@ -34,7 +34,8 @@ namespace Tests
             process = Process.Start(new ProcessStartInfo("dotnet", "\"" + server + "\" " + port + " \"" + Path.Combine(bin, "schema.sql") + "\"")
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
             });
             Assert.Contains("listening", process.StandardOutput.ReadLine());
             ConnectionString = "Data Source=127.0.0.1," + port + ";Initial Catalog=EINVOICE;User ID=sa;Password=StandIn;";
@@ -128,6 +129,10 @@ namespace Tests
                     StringBuilder data = new StringBuilder();
                     for (line = reader.ReadLine(); line != "."; line = reader.ReadLine())
                     {
+                        if (line == null)
+                        {
+                            return;
+                        }
                         data.Append(line.StartsWith("..") ? line.Substring(1) : line).Append("\r\n");
                     }
                     MimeMessage message = MimeMessage.Load(new MemoryStream(Latin1.GetBytes(data.ToString())));
@@ -146,7 +151,7 @@ namespace Tests
 
     public static class Db
     {
-        public const string InvoiceXslt = "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:template match=\"/\"><html><body><p>HOA DON SO <xsl:value-of select=\"//SHDon\"/></p><img src=\"picBarCode.png\"/></body></html></xsl:template></xsl:stylesheet>";
+        public const string InvoiceXslt = "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:template match=\"/\"><html><body><p>HOA DON SO <xsl:value-of select=\"//SHDon\"/></p><p>QR <xsl:value-of select=\"'picBarCode.png'\"/></p></body></html></xsl:template></xsl:stylesheet>";
 
         public static int Exec(string sql, params object[] values)
         {
@@ -189,13 +194,18 @@ namespace Tests
             return config;
         }
 
-        /// <summary>A unit (SDONVI) with its DCONFIG_EMAIL row sending to the given SMTP port.</summary>
-        public static void Unit(long id, string taxCode, int smtpPort, string columns = "", params object[] values)
+        /// <summary>A unit (SDONVI) with its DCONFIG_EMAIL row sending to the given SMTP port, with an html body template.</summary>
+        public static void Unit(long id, string taxCode, int smtpPort)
         {
             Exec("INSERT INTO SDONVI (SDONVIID, MA_DV, TEN_DV) VALUES (@p0, @p1, N'Công ty Bán')", id, taxCode);
-            Exec("INSERT INTO DCONFIG_EMAIL (DCONFIG_EMAILID, MA_DV, EMAIL_TYPE, IS_SU_DUNG, SMTP, PORT, EMAIL, USER_NAME, PASSWORD, ENABLE_SSL" + columns
-                + ") VALUES (@p0, @p1, 0, 1, '127.0.0.1', @p2, 'hoadon@example.com', 'hoadon@example.com', 'x', 0"
-                + string.Concat(values.Select((v, i) => ", @p" + (i + 3))) + ")", new object[] { id, taxCode, smtpPort }.Concat(values).ToArray());
+            Exec("INSERT INTO DCONFIG_EMAIL (DCONFIG_EMAILID, MA_DV, EMAIL_TYPE, IS_SU_DUNG, SMTP, PORT, EMAIL, USER_NAME, PASSWORD, ENABLE_SSL, EMAIL_TEMPLATE_FILE, EMAIL_TEMPLATE_DATA)"
+                + " VALUES (@p0, @p1, 0, 1, '127.0.0.1', @p2, 'hoadon@example.com', 'hoadon@example.com', 'x', 0, 'mau.html', '<p>{SO_HOA_DON}</p>')", id, taxCode, smtpPort);
+        }
+
+        /// <summary>Sets columns of the unit's DCONFIG_EMAIL row: "COLUMN = @p1, ..." with the values from @p1 on.</summary>
+        public static void UnitConfig(string taxCode, string assignments, params object[] values)
+        {
+            Exec("UPDATE DCONFIG_EMAIL SET " + assignments + " WHERE MA_DV = @p0", new object[] { taxCode }.Concat(values).ToArray());
         }
 
         /// <summary>A signed invoice of the seller, with its template, and its pending e-mail.</summary>
