@@ -213,7 +213,7 @@ namespace Tests
         {
             Exec("INSERT INTO DPHATHANH_KHOITAO_TEMPLATE (DPHATHANH_KHOITAO_TEMPLATEID, FILE_REPORT_XML) VALUES (@p0, @p1)", id, InvoiceXslt);
             Exec("INSERT INTO DHOADON (DHOADONID, GUID_DHOADON, DPHATHANH_KHOITAO_TEMPLATEID, MA_DV, BEN_BAN_MA_DV, BEN_BAN_TEN_DV, MAU_SO, KY_HIEU, SO_HOA_DON, NGAY_HOA_DON, TONG_TIEN_THANH_TOAN, MA_LOAI_HOA_DON, TRANG_THAI_DIEU_CHINH, MA_QR_CODE, MA_XAC_THUC)"
-                + " VALUES (@p0, 'g' + @p0, @p0, @p1, @p1, N'Công ty Bán', '1', 'C26TAA', @p2, '2026-12-05', 1234567.5, '01', 0, 'QR-' + @p2, 'A B&C')", id, taxCode, id.ToString("0000000"));
+                + " VALUES (@p0, @p3, @p0, @p1, @p1, N'Công ty Bán', '1', 'C26TAA', @p2, '2026-12-05', 1234567.5, '01', 0, @p3, 'A B&C')", id, taxCode, id.ToString("0000000"), "QR-" + id);
             Exec("INSERT INTO DHOADON_DIENTU_FILE (DHOADON_DIENTU_FILEID, DHOADONID, NOI_DUNG, NOI_DUNG_BANG_KE) VALUES (@p0, @p0, @p1, @p2)", id, noiDung ?? Gzip(InvoiceXml(id.ToString("0000000"))), bangKe);
             Exec("INSERT INTO DHOADON_EMAIL (DHOADON_EMAILID, DHOADONID, EMAIL_TO, EMAIL_TYPE, EMAIL_ISSEND, EMAIL_COUNTSEND) VALUES (@p0, @p0, @p1, @p2, @p3, 0)", id, emailTo, emailType, emailIsSend);
         }
