@@ -9,7 +9,7 @@ cd "$(dirname "$0")"
 dotnet build MultipleInstanceService.slnx -v q -nologo
 dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServerStandIn.dll 14330 src/schema.sql "${files[@]}" &
 sql=$!
-python3 -m smtpd -n -c DebuggingServer 127.0.0.1:2525 &
+python3 -u -m smtpd -n -c DebuggingServer 127.0.0.1:2525 &
 smtp=$!
 trap 'kill $sql $smtp 2>/dev/null' EXIT
 sleep 3

@@ -211,6 +211,7 @@ namespace Tests
             string pickup = Path.Combine(Path.GetTempPath(), "ews-" + Guid.NewGuid());
             Environment.SetEnvironmentVariable("EWS_PICKUP_DIR", pickup);
             Db.Unit(801, "0100000801", 25);
+            Db.UnitConfig("0100000801", "BCC_EMAIL = 'luu@example.com'");
             Db.Invoice(801, "0100000801", "khach@example.com");
             Db.Unit(802, "0100000802", 25);
             Db.UnitConfig("0100000802", "USER_NAME = 'hoadon'");
@@ -223,6 +224,7 @@ namespace Tests
             MimeMessage mail = MimeMessage.Load(Directory.GetFiles(pickup).Single());
             Assert.Equal("Hóa đơn điện tử số 0000801 được gửi từ Công ty Bán - MST: 0100000801", mail.Subject);
             Assert.Equal("khach@example.com", mail.To.Mailboxes.Single().Address);
+            Assert.Equal("luu@example.com", mail.Bcc.Mailboxes.Single().Address);
             Assert.Equal(new[] { "0000801_C26TAA_05122026.pdf", "0000801_C26TAA_05122026.zip" }, Db.AttachmentNames(mail));
             Assert.Equal(1, EmailRow(801)["EMAIL_ISSEND"]);
             Assert.Equal(0, EmailRow(802)["EMAIL_ISSEND"]);

@@ -84,7 +84,11 @@ namespace Microsoft.Exchange.WebServices.Data
             {
                 message.From = new MailAddress(From);
                 ToRecipients.ForEach(message.To.Add);
-                BccRecipients.ForEach(message.Bcc.Add);
+                if (BccRecipients.Count > 0)
+                {
+                    // a pickup file leaves out the Bcc collection: keep the blind copies as a header
+                    message.Headers.Add("Bcc", string.Join(", ", BccRecipients));
+                }
                 message.Subject = Subject;
                 message.Body = Body?.Text;
                 message.IsBodyHtml = Body?.BodyType == BodyType.HTML;
