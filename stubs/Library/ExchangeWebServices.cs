@@ -57,8 +57,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
     public class EmailMessage
     {
-        private readonly ExchangeService service;
-
         public string From { get; set; }
         public EmailAddressCollection ToRecipients { get; } = new EmailAddressCollection();
         public EmailAddressCollection BccRecipients { get; } = new EmailAddressCollection();
@@ -68,7 +66,6 @@ namespace Microsoft.Exchange.WebServices.Data
 
         public EmailMessage(ExchangeService service)
         {
-            this.service = service;
         }
 
         public void Send()
