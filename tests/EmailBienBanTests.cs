@@ -44,11 +44,17 @@ namespace Tests
                 Db.Invoice(2101, "0200000001", "x@example.com");
                 Minute(2101, 2101, "a@example.com; b@example.com", 1);
                 Minute(2102, 2101, "c@example.com, d@example.com", 1);
+                Db.Unit(2102, "0200000006", smtp.Port);
+                Db.UnitConfig("0200000006", "EMAIL_SUBJECT_BIENBAN = @p1, EMAIL_TEMPLATE_FILE_BIENBAN = 'bb.xslt', EMAIL_TEMPLATE_DATA_BIENBAN = @p2", "Biên bản {SO_BIEN_BAN} của {BEN_BAN_TEN_DV}",
+                    "<xsl:stylesheet version=\"1.0\" xmlns:xsl=\"http://www.w3.org/1999/XSL/Transform\"><xsl:template match=\"/\"><p>Biên bản số <xsl:value-of select=\"//SoBienBan\"/></p></xsl:template></xsl:stylesheet>");
+                Db.Invoice(2102, "0200000006", "x@example.com");
+                Minute(2103, 2102, "e@example.com", 1);
 
-                Mailer("0200000001").SendEmail();
+                Mailer("0200000001;0200000006").SendEmail();
 
                 MimeMessage[] mails = smtp.Received();
-                Assert.Equal(new[] { "Biên bản BB2101 của Công ty Bán", "Biên bản BB2102 của Công ty Bán" }, mails.Select(m => m.Subject));
+                Assert.Equal(new[] { "Biên bản BB2101 của Công ty Bán", "Biên bản BB2102 của Công ty Bán", "Biên bản BB2103 của Công ty Bán" }, mails.Select(m => m.Subject));
+                Assert.Contains("<p>Biên bản số BB2103</p>", mails[2].HtmlBody);
                 Assert.Equal("a@example.com,b@example.com", mails[0].Headers["X-Rcpt"]);
                 Assert.Equal("c@example.com,d@example.com", mails[1].Headers["X-Rcpt"]);
                 Assert.Equal("<p>Biên bản BB2101, hóa đơn 0002101 ngày 05/12/2026</p>", mails[0].HtmlBody);

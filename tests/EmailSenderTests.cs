@@ -80,6 +80,25 @@ namespace Tests
                 Assert.Equal(new[] { "0000202_C26TAA_05122026.pdf" }, Db.AttachmentNames(mails[2]));
                 Assert.StartsWith("Thông báo điều chỉnh, thay thế hóa đơn số 0000203", mails[3].Subject);
                 Assert.All(new long[] { 201, 202, 203, 204 }, id => Assert.Equal(1, EmailRow(id)["EMAIL_ISSEND"]));
+
+                string template = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Template");
+                Db.Invoice(205, "0100000201", "khach@example.com", 2);
+                foreach (string json in Directory.GetFiles(template, "*_Config.json"))
+                {
+                    File.Move(json, json + ".bak");
+                }
+                try
+                {
+                    Send(Db.Config("0100000201"));
+                }
+                finally
+                {
+                    foreach (string bak in Directory.GetFiles(template, "*.bak"))
+                    {
+                        File.Move(bak, bak.Substring(0, bak.Length - 4));
+                    }
+                }
+                Assert.Equal(new[] { "0000205_C26TAA_05122026.pdf" }, Db.AttachmentNames(smtp.Received(5).Single(m => m.Subject.Contains("0000205"))));
             }
         }
 
@@ -185,16 +204,20 @@ namespace Tests
         [Fact]
         public void SendEmail_Async_SendCompletedWritesTheRow()
         {
-            using (SmtpSink smtp = new SmtpSink())
+            using (SmtpSink smtp = new SmtpSink { Delay = 1000 })
             {
                 Db.Unit(701, "0100000701", smtp.Port);
                 Db.Invoice(701, "0100000701", "khach@example.com");
+                Db.Invoice(702, "0100000701", "khach@example.com");
+                Db.Invoice(703, "0100000701", "sai-dia-chi");
                 EINVSERVICEConfig config = Db.Config("0100000701");
                 config.configServiceEmail.IsSendMailAsync = true;
 
                 Send(config);
 
-                Assert.Single(smtp.Received(1));
+                Assert.Equal(2, smtp.Received(2).Length);
+                Db.Exec("DELETE FROM DHOADON_EMAIL WHERE DHOADON_EMAILID = 702");
+                Assert.Equal(-1, EmailRow(703)["EMAIL_ISSEND"]);
                 for (int i = 0; i < 50 && EmailRow(701)["EMAIL_ISSEND"].Equals(0); i++)
                 {
                     System.Threading.Thread.Sleep(200);

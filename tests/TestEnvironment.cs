@@ -62,6 +62,9 @@ namespace Tests
         private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         private readonly List<MimeMessage> messages = new List<MimeMessage>();
 
+        /// <summary>Milliseconds to wait before accepting each message, as a slow server does.</summary>
+        public int Delay;
+
         public SmtpSink()
         {
             listener.Start();
@@ -142,6 +145,7 @@ namespace Tests
                     {
                         messages.Add(message);
                     }
+                    Thread.Sleep(Delay);
                     writer.WriteLine("250 ok");
                 }
                 writer.WriteLine("221 bye");

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
 using BRAVOVIA.SERVICE;
 using BRAVOVIA.SERVICE.COMMON;
@@ -46,6 +47,7 @@ namespace Tests
                 Assert.Contains(" ID: 3102 trạng thái lỗi: 0 chi tiết lỗi: \r\n", detail);
                 Assert.Contains(" ID: 3103 trạng thái lỗi: -1 chi tiết lỗi: Sai MST\r\n", detail);
                 Assert.DoesNotContain(" ID: 3104 ", detail);
+                Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
             }
         }
 
@@ -56,16 +58,17 @@ namespace Tests
             {
                 Db.Unit(3201, "0300000011", smtp.Port);
                 Db.Unit(3202, "0300000012", smtp.Port);
+                Db.Unit(3203, "0300000013", 1);
                 DateTime today = DateTime.Today;
                 Db.Exec("INSERT INTO DDKSD_VOI_CQTHUE (DDKSD_VOI_CQTHUEID, MA_DV, TRANG_THAI_TRUYEN_NHAN, NGAY_THONG_BAO_THUE_CHAP_NHAN) VALUES"
-                    + " (3201, '0300000011', 9, @p0), (3202, '0300000011', 9, @p1), (3203, '0300000011', 1, @p2), (3204, '0300000012', 9, @p1)",
+                    + " (3201, '0300000011', 9, @p0), (3202, '0300000011', 9, @p1), (3203, '0300000011', 1, @p2), (3204, '0300000012', 9, @p1), (3205, '0300000013', 9, @p1)",
                     today.AddYears(-2), today.AddYears(-1), today);
                 Db.Exec("INSERT INTO DDKSD_VOI_CQTHUE_CHUNGTHUSO (DDKSD_VOI_CQTHUE_CHUNGTHUSOID, DDKSD_VOI_CQTHUEID, SERI, DEN_NGAY) VALUES"
                     + " (1, 3201, 'CU-DANG-KY', @p0), (2, 3202, 'HET-HOM-QUA', @p1), (3, 3202, 'HET-3-NGAY', @p2), (4, 3202, 'CON-29-NGAY', @p3),"
-                    + " (5, 3202, 'CON-31-NGAY', @p4), (6, 3203, 'CHUA-CHAP-NHAN', @p0), (7, 3204, 'DV2-CON-40-NGAY', @p5)",
+                    + " (5, 3202, 'CON-31-NGAY', @p4), (6, 3203, 'CHUA-CHAP-NHAN', @p0), (7, 3204, 'DV2-CON-40-NGAY', @p5), (8, 3205, 'DV3-CON-29-NGAY', @p3)",
                     today.AddDays(10), today.AddDays(-1), today.AddDays(-3), today.AddDays(29), today.AddDays(31), today.AddDays(40));
 
-                new EMAIL_TOKEN_EXPIRE(Config("0300000011;0300000012"), new Logger(ServiceType.Email, true)).SendEmail();
+                new EMAIL_TOKEN_EXPIRE(Config("0300000013;0300000011;0300000012"), new Logger(ServiceType.Email, true)).SendEmail();
 
                 MimeMessage mail = smtp.Received().Single();
                 Assert.Equal("THÔNG BÁO GIA HẠN CHỨNG THƯ SỐ.", mail.Subject);

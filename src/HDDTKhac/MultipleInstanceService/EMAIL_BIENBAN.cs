@@ -40,7 +40,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 {
                     return sslPolicyErrors == SslPolicyErrors.None;
                 };
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 int port;
                 string host, from, userName_, pass_, text, filePath, NoiDungTemplate;
                 bool isSSL;
@@ -94,7 +94,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
 
                                 bool addPDF = config.isSendPdf;
                                 bool isChuyenDoi = config.ischuyendoi;
-                                string xmlHoaDon = "";
+                                string xmlHoaDon = dr.Table.Columns.Contains("NOI_DUNG_XML") ? dr["NOI_DUNG_XML"].ToString() : "";
 
                                 var isTaoHoaDon = CreatFileBienBan(double.Parse(DHOADON_BIENBANID), ref mail, connection, 4, 0);
 
@@ -201,7 +201,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 };
                 SqlHelper.ExecuteNonQuery(connection, System.Data.CommandType.Text, command, paras);
 
-                SqlHelper.ExecuteNonQuery(connection, System.Data.CommandType.Text, "UPDATE DHOADON_BIENBAN SET IS_SENDEMAIL =1 WHERE DHOADON_BIENBANID IN (SELECT DHOADON_BIENBANID FROM  DHOADON_EMAIL_BIENBAN WHERE  DHOADON_EMAIL_BIENBANID=@DHOADON_EMAIL_BIENBANID)", new SqlParameter[] { new SqlParameter("@DHOADON_EMAIL_BIENBANID", DHOADON_EMAIL_BIENBANID) });
+                if (EMAIL_ISSEND == "1") SqlHelper.ExecuteNonQuery(connection, System.Data.CommandType.Text, "UPDATE DHOADON_BIENBAN SET IS_SENDEMAIL =1 WHERE DHOADON_BIENBANID IN (SELECT DHOADON_BIENBANID FROM  DHOADON_EMAIL_BIENBAN WHERE  DHOADON_EMAIL_BIENBANID=@DHOADON_EMAIL_BIENBANID)", new SqlParameter[] { new SqlParameter("@DHOADON_EMAIL_BIENBANID", DHOADON_EMAIL_BIENBANID) });
             }
             catch (Exception ex)
             {
@@ -225,8 +225,9 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 }
                 return stringWriter.ToString();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                loggerEmail.WriteErrorLog(ex);
                 return "";
             }
         }
@@ -276,7 +277,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
         }
         private string FormatNumber(decimal d)
         {
-            string str = d.ToString("###,###,###,##0.0##");
+            string str = d.ToString("###,###,###,##0.0##", CultureInfo.InvariantCulture);
             str = str.Replace(",", "*");
             str = str.Replace(".", ",");
             str = str.Replace("*", ".");

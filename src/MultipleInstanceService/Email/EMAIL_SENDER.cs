@@ -39,7 +39,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
         {
             try
             {
-                var str1 = d.ToString("###,###,###,##0.0##");
+                var str1 = d.ToString("###,###,###,##0.0##", System.Globalization.CultureInfo.InvariantCulture);
                 str1 = str1.Replace(",", "*");
                 str1 = str1.Replace(".", ",");
                 str1 = str1.Replace("*", ".");
@@ -153,7 +153,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
             try
             {
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
-                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 using (conn = new SqlConnection(ConnectionString))
                 {
                     loggerEmail.WriteLog(string.Format("[ >>> {0}", TaxCode));
@@ -313,7 +313,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
 
                     if (conn.State != ConnectionState.Open) conn.Open();
 
-                    if (!IsSendMailWithAsyncMethod)
+                    if (!IsSendMailWithAsyncMethod || lstErr__DHOADON_EMAILID.Count > 0)
                     {
                         #region Callback
 
@@ -364,7 +364,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                         /////////////////// SET LẠI TRẠNG THÁI GỬI THÀNH CÔNG CỦA EMAIL
                         List<string> lstInCorrectId = lstAll__DHOADON_EMAILID.Where(x => !lstErrID.Contains(x)).ToList();
 
-                        if (lstInCorrectId.Count > 0)
+                        if (lstInCorrectId.Count > 0 && !IsSendMailWithAsyncMethod)
                         {
                             string DHOADON_EMAILID1 = string.Join(",", lstInCorrectId.Where(x => long.TryParse(x, out _)));
                             string query2 = "Select * from DHOADON_EMAIL WHERE DHOADON_EMAILID in ({0})";
@@ -674,10 +674,10 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                     {
                         // either one of the settings set no attach file, attach file does not appear on email
                         _isAttach = false;
-                        if (iObj.templateEmailConfig1.IsAttachFile)
+                        if (iObj.templateEmailConfig1?.IsAttachFile != false)
                             _isAttach = true;
 
-                        if (iObj.templateEmailConfig2.IsAttachFile)
+                        if (iObj.templateEmailConfig2?.IsAttachFile != false)
                             _isAttach = true;
                     }
 
@@ -855,7 +855,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                                 else
                                 {
                                     loggerEmail.WriteLog(">>> SENDING");
-                                    iObj.smtp.Timeout = 60;
+                                    iObj.smtp.Timeout = 60000;
                                     iObj.smtp.Send(eMailMessage);
                                 }
                             }
@@ -952,32 +952,39 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
             loggerEmail.WriteLog("DHOADON_EMAILID:" + DHOADON_EMAILID + " -- EMAIL_ISSEND: " + EMAIL_ISSEND.ToString() + " --> " + EMAIL_ERRORSEND);
 
             #region Update
-            string ConnectionString = eivConfig.configService.ConnectionString;
-            using (SqlConnection conn = new SqlConnection(ConnectionString))
+            try
             {
-                string query = "Select * from DHOADON_EMAIL WHERE DHOADON_EMAILID='{0}'";
-                query = string.Format(query, DHOADON_EMAILID?.Replace("'", "''"));
-
-                using (DataSet ds = SqlHelper.ExecuteDataset(conn, query, "DHOADON_EMAIL"))
+                string ConnectionString = eivConfig.configService.ConnectionString;
+                using (SqlConnection conn = new SqlConnection(ConnectionString))
                 {
-                    if (ds.Tables.Count > 0)
-                    {
-                        DataRow drSelect = ds.Tables[0].Rows[0];
-                        drSelect["EMAIL_ERRORSEND"] = EMAIL_ERRORSEND;
-                        drSelect["EMAIL_ISSEND"] = EMAIL_ISSEND;
-                        drSelect["MAY_CAP_NHAT"] = Environment.MachineName;
-                        drSelect["TEN_SERVICE"] = eivConfig.configService.ServiceName;
-                        drSelect["NGAY_CAP_NHAT"] = DateTime.Now;
-                        drSelect["EMAIL_SENDTIME"] = DateTime.Now;
-                        drSelect["EMAIL_COUNTSEND"] = Checking.CheckNullInt(drSelect["EMAIL_COUNTSEND"]) + 1;
+                    string query = "Select * from DHOADON_EMAIL WHERE DHOADON_EMAILID='{0}'";
+                    query = string.Format(query, DHOADON_EMAILID?.Replace("'", "''"));
 
-                        using (SqlTransaction tran = conn.BeginTransaction())
+                    using (DataSet ds = SqlHelper.ExecuteDataset(conn, query, "DHOADON_EMAIL"))
+                    {
+                        if (ds.Tables[0].Rows.Count > 0)
                         {
-                            SqlHelper.UpdateDataSet(query, "DHOADON_EMAIL", ds, tran);
-                            tran.Commit();
+                            DataRow drSelect = ds.Tables[0].Rows[0];
+                            drSelect["EMAIL_ERRORSEND"] = EMAIL_ERRORSEND;
+                            drSelect["EMAIL_ISSEND"] = EMAIL_ISSEND;
+                            drSelect["MAY_CAP_NHAT"] = Environment.MachineName;
+                            drSelect["TEN_SERVICE"] = eivConfig.configService.ServiceName;
+                            drSelect["NGAY_CAP_NHAT"] = DateTime.Now;
+                            drSelect["EMAIL_SENDTIME"] = DateTime.Now;
+                            drSelect["EMAIL_COUNTSEND"] = Checking.CheckNullInt(drSelect["EMAIL_COUNTSEND"]) + 1;
+
+                            using (SqlTransaction tran = conn.BeginTransaction())
+                            {
+                                SqlHelper.UpdateDataSet(query, "DHOADON_EMAIL", ds, tran);
+                                tran.Commit();
+                            }
                         }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                loggerEmail.WriteErrorLog(ex);
             }
 
 
@@ -1008,32 +1015,39 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
             loggerEmail.WriteLog("DHOADON_EMAILID:" + DHOADON_EMAILID + " -- EMAIL_ISSEND: " + EMAIL_ISSEND.ToString() + " --> " + EMAIL_ERRORSEND);
 
             #region Update
-            string ConnectionString = eivConfig.configService.ConnectionString;
-            using (SqlConnection conn = new SqlConnection(ConnectionString))
+            try
             {
-                string query = "Select * from DHOADON_EMAIL WHERE DHOADON_EMAILID='{0}'";
-                query = string.Format(query, DHOADON_EMAILID?.Replace("'", "''"));
-
-                using (DataSet ds = SqlHelper.ExecuteDataset(conn, query, "DHOADON_EMAIL"))
+                string ConnectionString = eivConfig.configService.ConnectionString;
+                using (SqlConnection conn = new SqlConnection(ConnectionString))
                 {
-                    if (ds.Tables.Count > 0)
-                    {
-                        DataRow drSelect = ds.Tables[0].Rows[0];
-                        drSelect["EMAIL_ERRORSEND"] = EMAIL_ERRORSEND;
-                        drSelect["EMAIL_ISSEND"] = EMAIL_ISSEND;
-                        drSelect["MAY_CAP_NHAT"] = Environment.MachineName;
-                        drSelect["TEN_SERVICE"] = eivConfig.configService.ServiceName;
-                        drSelect["NGAY_CAP_NHAT"] = DateTime.Now;
-                        drSelect["EMAIL_SENDTIME"] = DateTime.Now;
-                        drSelect["EMAIL_COUNTSEND"] = Checking.CheckNullInt(drSelect["EMAIL_COUNTSEND"]) + 1;
+                    string query = "Select * from DHOADON_EMAIL WHERE DHOADON_EMAILID='{0}'";
+                    query = string.Format(query, DHOADON_EMAILID?.Replace("'", "''"));
 
-                        using (SqlTransaction tran = conn.BeginTransaction())
+                    using (DataSet ds = SqlHelper.ExecuteDataset(conn, query, "DHOADON_EMAIL"))
+                    {
+                        if (ds.Tables[0].Rows.Count > 0)
                         {
-                            SqlHelper.UpdateDataSet(query, "DHOADON_EMAIL", ds, tran);
-                            tran.Commit();
+                            DataRow drSelect = ds.Tables[0].Rows[0];
+                            drSelect["EMAIL_ERRORSEND"] = EMAIL_ERRORSEND;
+                            drSelect["EMAIL_ISSEND"] = EMAIL_ISSEND;
+                            drSelect["MAY_CAP_NHAT"] = Environment.MachineName;
+                            drSelect["TEN_SERVICE"] = eivConfig.configService.ServiceName;
+                            drSelect["NGAY_CAP_NHAT"] = DateTime.Now;
+                            drSelect["EMAIL_SENDTIME"] = DateTime.Now;
+                            drSelect["EMAIL_COUNTSEND"] = Checking.CheckNullInt(drSelect["EMAIL_COUNTSEND"]) + 1;
+
+                            using (SqlTransaction tran = conn.BeginTransaction())
+                            {
+                                SqlHelper.UpdateDataSet(query, "DHOADON_EMAIL", ds, tran);
+                                tran.Commit();
+                            }
                         }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                loggerEmail.WriteErrorLog(ex);
             }
 
 

@@ -67,8 +67,10 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
 
             //create the byte array
             MemoryStream memoryStream = new MemoryStream();
-            bitmap.Save(memoryStream, ImageFormat.Gif);
+            bitmap.Save(memoryStream, ImageFormat.Png);
             byte[] imageByte = memoryStream.ToArray();
+            bitmap.Dispose();
+            qRCode.Dispose();
 
             //convert byte array into base64 encoded string
             string base64String = Convert.ToBase64String(imageByte);

@@ -5,8 +5,8 @@ namespace MultipleInstanceService
 {
     class EmailAccount : IAccount
     {
-        static string _userid;
-        static string _env;
+        string _userid;
+        string _env;
         static string _identifier = "00000000-0000-0000-0000-000000000000.00000000-0000-0000-0000-000000000000";
         static string _objectId = "00000000-0000-0000-0000-000000000000";
         static string _tenantID = "00000000-0000-0000-0000-000000000000";

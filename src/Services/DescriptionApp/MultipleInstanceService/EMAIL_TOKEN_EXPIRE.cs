@@ -50,111 +50,119 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 }
                 foreach (var item in TaxcodeList)
                 {
-                    int Port = 587;
-                    string Host = "";
-                    string FromEmail = "";
-                    string Password = "";
-                    bool EnableSsl = false;
-                    string checkTaxcode = item;
-                    List<string> Seri = new List<string>();
-                    List<string> ExpireDate = new List<string>();
-                    ServicePointManager.ServerCertificateValidationCallback = delegate (object s, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+                    try
                     {
-                        return sslPolicyErrors == SslPolicyErrors.None;
-                    };
-                    ServicePointManager.SecurityProtocol = (SecurityProtocolType)(SecurityProtocolType.Ssl3 | (SecurityProtocolType.Tls | (SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12)));
-
-                    using (SqlConnection sqlConn = new SqlConnection(eivConfig.configService.ConnectionString))
-                    {
-                        string sqlSelect = @"Select *,FORMAT (DEN_NGAY, 'dd-MM-yyyy') as CHECK_DATE from DDKSD_VOI_CQTHUE_CHUNGTHUSO where DDKSD_VOI_CQTHUEID in(SELECT TOP 1 DDKSD_VOI_CQTHUEID from DDKSD_VOI_CQTHUE where MA_DV = @MA_DV and TRANG_THAI_TRUYEN_NHAN = 9 order by NGAY_THONG_BAO_THUE_CHAP_NHAN DESC)";
-
-                        DataSet ds = new DataSet();
-                        using (SqlCommand cmdSelect = new SqlCommand(sqlSelect, sqlConn))
+                        int Port = 587;
+                        string Host = "";
+                        string FromEmail = "";
+                        string Password = "";
+                        bool EnableSsl = false;
+                        string checkTaxcode = item;
+                        List<string> Seri = new List<string>();
+                        List<string> ExpireDate = new List<string>();
+                        ServicePointManager.ServerCertificateValidationCallback = delegate (object s, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
                         {
-                            cmdSelect.Parameters.AddWithValue("@MA_DV", (object)checkTaxcode ?? DBNull.Value);
-                            SqlDataAdapter dataAdap = new SqlDataAdapter(cmdSelect);
-                            dataAdap.Fill(ds, "DDKSD_VOI_CQTHUE_CHUNGTHUSO");
-                        }
-                        if (ds.Tables[0].Rows.Count > 0)
+                            return sslPolicyErrors == SslPolicyErrors.None;
+                        };
+                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)((SecurityProtocolType.Tls | (SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12)));
+
+                        using (SqlConnection sqlConn = new SqlConnection(eivConfig.configService.ConnectionString))
                         {
-                            for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
+                            string sqlSelect = @"Select *,FORMAT (DEN_NGAY, 'dd-MM-yyyy') as CHECK_DATE from DDKSD_VOI_CQTHUE_CHUNGTHUSO where DDKSD_VOI_CQTHUEID in(SELECT TOP 1 DDKSD_VOI_CQTHUEID from DDKSD_VOI_CQTHUE where MA_DV = @MA_DV and TRANG_THAI_TRUYEN_NHAN = 9 order by NGAY_THONG_BAO_THUE_CHAP_NHAN DESC)";
+
+                            DataSet ds = new DataSet();
+                            using (SqlCommand cmdSelect = new SqlCommand(sqlSelect, sqlConn))
                             {
-                                if (DateTime.ParseExact
-                                    (ds.Tables[0].Rows[i]["CHECK_DATE"].ToString(),
-                                    "dd-MM-yyyy", CultureInfo.InvariantCulture) > DateTime.Now.AddDays(-eivConfig.ConfigToken.beforeDate) &&
-                                    DateTime.ParseExact(ds.Tables[0].Rows[i]["CHECK_DATE"].ToString(),
-                                                                                "dd-MM-yyyy", CultureInfo.InvariantCulture) < DateTime.Now.AddDays(eivConfig.ConfigToken.afterDate))
+                                cmdSelect.Parameters.AddWithValue("@MA_DV", (object)checkTaxcode ?? DBNull.Value);
+                                SqlDataAdapter dataAdap = new SqlDataAdapter(cmdSelect);
+                                dataAdap.Fill(ds, "DDKSD_VOI_CQTHUE_CHUNGTHUSO");
+                            }
+                            if (ds.Tables[0].Rows.Count > 0)
+                            {
+                                for (int i = 0; i < ds.Tables[0].Rows.Count; i++)
                                 {
-                                    Seri.Add(ds.Tables[0].Rows[i]["SERI"].ToString());
-                                    ExpireDate.Add(ds.Tables[0].Rows[i]["CHECK_DATE"].ToString());
+                                    if (DateTime.ParseExact
+                                        (ds.Tables[0].Rows[i]["CHECK_DATE"].ToString(),
+                                        "dd-MM-yyyy", CultureInfo.InvariantCulture) > DateTime.Now.AddDays(-eivConfig.ConfigToken.beforeDate) &&
+                                        DateTime.ParseExact(ds.Tables[0].Rows[i]["CHECK_DATE"].ToString(),
+                                                                                    "dd-MM-yyyy", CultureInfo.InvariantCulture) < DateTime.Now.AddDays(eivConfig.ConfigToken.afterDate))
+                                    {
+                                        Seri.Add(ds.Tables[0].Rows[i]["SERI"].ToString());
+                                        ExpireDate.Add(ds.Tables[0].Rows[i]["CHECK_DATE"].ToString());
+                                    }
                                 }
                             }
-                        }
-                        if (Seri.Count == 0)
-                            continue;
+                            if (Seri.Count == 0)
+                                continue;
 
-                        if (
-                            !ServiceCommon.LoadEmailConfig(eivConfig.configService.ConnectionString, checkTaxcode, 
-                            out Host, 
-                            out Port, 
-                            out FromEmail, 
-                            out _, 
-                            out Password, 
-                            out EnableSsl, 
-                            out _,
-                            out _, 
-                            out _,
-                            eivConfig.configService.IsSendByTNCNEmail, 
-                            out _,
-                            out _,
-                            out _,
-                            out _))
-                        {
-                            FromEmail = "alert@mail.example";
-                            Password = "<SMTP_PASSWORD>";
-                            Host = "mail.example";
-                            Port = 465;
-                        }
+                            if (
+                                !ServiceCommon.LoadEmailConfig(eivConfig.configService.ConnectionString, checkTaxcode, 
+                                out Host, 
+                                out Port, 
+                                out FromEmail, 
+                                out _, 
+                                out Password, 
+                                out EnableSsl, 
+                                out _,
+                                out _, 
+                                out _,
+                                eivConfig.configService.IsSendByTNCNEmail, 
+                                out _,
+                                out _,
+                                out _,
+                                out _))
+                            {
+                                FromEmail = "alert@mail.example";
+                                Password = "<SMTP_PASSWORD>";
+                                Host = "mail.example";
+                                Port = 587;
+                                EnableSsl = true;
+                            }
 
-                        MailMessage mail = new MailMessage();
-                        SmtpClient client = new SmtpClient();
-                        string from = FromEmail, to = eivConfig.ConfigToken.email, ccEmail = eivConfig.ConfigToken.ccEmail, pwd = Password, host = Host;
-                        char[] splitter = { ',', ';' };
-                        mail.From = new MailAddress(from);
+                            MailMessage mail = new MailMessage();
+                            SmtpClient client = new SmtpClient();
+                            string from = FromEmail, to = eivConfig.ConfigToken.email, ccEmail = eivConfig.ConfigToken.ccEmail, pwd = Password, host = Host;
+                            char[] splitter = { ',', ';' };
+                            mail.From = new MailAddress(from);
 
-                        if (!string.IsNullOrEmpty(to))
-                        {
-                            List<string> mailTo = to.Trim().Split(splitter).Select(_ => _.Trim()).Where(x => !string.IsNullOrEmpty(x)).ToList();
-                            foreach (var item1 in mailTo)
-                                mail.To.Add(item1);
-                        }
-                        if (!string.IsNullOrEmpty(ccEmail))
-                        {
-                            List<string> mailCC = ccEmail.Trim().Split(splitter).Select(_ => _.Trim()).Where(x => !string.IsNullOrEmpty(x)).ToList();
-                            foreach (var item1 in mailCC)
-                                mail.CC.Add(item1);
-                            mail.CC.Add("monitor@mail.example");
-                        }
-                        mail.Subject = eivConfig.ConfigToken.emailSubject;
-                        if (mail.Subject == "")
-                            mail.Subject = "THÔNG BÁO GIA HẠN CHỨNG THƯ SỐ.";
-                        string body = "Mst " + checkTaxcode + " có cks sắp hết hạn cần gia hạn để đảm bảo không gián đoạn quá trình xuất hóa đơn. /n ";
-                        for (int i = 0; i < Seri.Count; i++)
-                        {
-                            body += " Seri: " + Seri[i].ToString() + " ngày hết hạn: " + ExpireDate[i].ToString() + "/n";
-                        }
-                        body = body.Replace("/n", Environment.NewLine);
-                        mail.Body = body;
-                        client.Port = Port;
-                        client.Host = host;
+                            if (!string.IsNullOrEmpty(to))
+                            {
+                                List<string> mailTo = to.Trim().Split(splitter).Select(_ => _.Trim()).Where(x => !string.IsNullOrEmpty(x)).ToList();
+                                foreach (var item1 in mailTo)
+                                    mail.To.Add(item1);
+                            }
+                            if (!string.IsNullOrEmpty(ccEmail))
+                            {
+                                List<string> mailCC = ccEmail.Trim().Split(splitter).Select(_ => _.Trim()).Where(x => !string.IsNullOrEmpty(x)).ToList();
+                                foreach (var item1 in mailCC)
+                                    mail.CC.Add(item1);
+                                mail.CC.Add("monitor@mail.example");
+                            }
+                            mail.Subject = eivConfig.ConfigToken.emailSubject;
+                            if (mail.Subject == "")
+                                mail.Subject = "THÔNG BÁO GIA HẠN CHỨNG THƯ SỐ.";
+                            string body = "Mst " + checkTaxcode + " có cks sắp hết hạn cần gia hạn để đảm bảo không gián đoạn quá trình xuất hóa đơn. /n ";
+                            for (int i = 0; i < Seri.Count; i++)
+                            {
+                                body += " Seri: " + Seri[i].ToString() + " ngày hết hạn: " + ExpireDate[i].ToString() + "/n";
+                            }
+                            body = body.Replace("/n", Environment.NewLine);
+                            mail.Body = body;
+                            client.Port = Port;
+                            client.Host = host;
 
-                        if (EnableSsl) client.EnableSsl = true;
-                        else client.EnableSsl = false;
-                        client.UseDefaultCredentials = false;
-                        client.Credentials = new NetworkCredential(from, pwd);
-                        client.DeliveryMethod = SmtpDeliveryMethod.Network;
-                        client.Send(mail);
+                            if (EnableSsl) client.EnableSsl = true;
+                            else client.EnableSsl = false;
+                            client.UseDefaultCredentials = false;
+                            client.Credentials = new NetworkCredential(from, pwd);
+                            client.DeliveryMethod = SmtpDeliveryMethod.Network;
+                            client.Send(mail);
 
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        loggerEmail.WriteErrorLog(ex);
                     }
                 }
             }
