@@ -114,8 +114,8 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 }
                 else
                 {
-                    char[] DemCharArray = new char[] { ',', ';' };
-                    TaxCodes = eivConfig.configServiceEmail.TaxCode.Trim().Split(DemCharArray).Select(x => x.Trim()).Where(x => !x.Equals("")).ToList();
+                    char[] splitter = new char[] { ',', ';' };
+                    TaxCodes = eivConfig.configServiceEmail.TaxCode.Trim().Split(splitter).Select(x => x.Trim()).Where(x => !x.Equals("")).ToList();
                 }
 
                 bool IsSendMailByExchangeService = config.MailType == ConfigServiceEmail.ConnectMailType.ExchangeService;
@@ -179,8 +179,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                             using (JsonReader reader1 = new JsonTextReader(reader))
                             {
                                 JsonSerializer serializer = new JsonSerializer();
-                                TemplateEmailConfig1 templateEmailConfig1_Result = serializer.Deserialize<TemplateEmailConfig1>(reader1);
-                                templateEmailConfig1 = templateEmailConfig1_Result;
+                                templateEmailConfig1 = serializer.Deserialize<TemplateEmailConfig1>(reader1);
                             }
                         }
                     }
@@ -212,8 +211,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                             using (JsonReader reader1 = new JsonTextReader(reader))
                             {
                                 JsonSerializer serializer = new JsonSerializer();
-                                TemplateEmailConfig2 templateEmailConfig2_Result = serializer.Deserialize<TemplateEmailConfig2>(reader1);
-                                templateEmailConfig2 = templateEmailConfig2_Result;
+                                templateEmailConfig2 = serializer.Deserialize<TemplateEmailConfig2>(reader1);
                             }
                         }
                     }
@@ -226,20 +224,20 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                         }
                     }
 
-                    string non_rootTaxCode = TaxCode;
+                    string rootTaxCode = TaxCode;
                     if (IsSmtpOnlyConfigWithRootTaxCode)
                     {
                         if (TaxCode.Contains("-"))
                         {
                             if (TaxCode.IndexOf("-") == 10)
-                                non_rootTaxCode = TaxCode.Substring(0, 10);
+                                rootTaxCode = TaxCode.Substring(0, 10);
                             else
                                 throw new Exception("MST không đúng định dạng khi load cấu hình theo MST cha!");
                         }
                     }
 
-                    if (!ServiceCommon.LoadEmailConfig(ConnectionString, non_rootTaxCode, out string eHost, out int ePort, out string eFromMail, out string eEmailUser, out string eEmailPwd,
-                    out bool eIsUseSSL, out string eMailSignature, out string eEmailSubject, out string eEmailBody, IsSendTNCNEmail, out string ClientId_ExEmail, out string TenantId_ExEmail, out string ClientSecret_ExEmail,
+                    if (!ServiceCommon.LoadEmailConfig(ConnectionString, rootTaxCode, out string eHost, out int ePort, out string eFromMail, out string eEmailUser, out string eEmailPwd,
+                    out bool eIsUseSSL, out string eTemplate, out string eTemplateFile, out string eTemplateSubject, IsSendTNCNEmail, out string contentTemplateTNCNHuy, out string contentTemplateTNCNHuySubject, out string contentTemplateFileTNCNHuy,
                     out BccEmail))
                     {
                         throw new Exception("Load cấu hình lỗi!");
@@ -258,8 +256,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                         return;
                     }
 
-                    bool IsSendMailWithAsyncMethod = false;
-                    IsSendMailWithAsyncMethod = IsSpeedupSendMail;
+                    bool IsSendMailWithAsyncMethod = IsSpeedupSendMail;
 
                     int iCount = -1;
 
@@ -301,11 +298,11 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
 
                         var inp = new InputObject(
                             IsSendMailWithAsyncMethod,
-                            dr, eMailSignature, eEmailSubject, eEmailBody, lstAll__DHOADON_EMAILID, lstErr__DHOADON_EMAILID,
+                            dr, eTemplate, eTemplateFile, eTemplateSubject, lstAll__DHOADON_EMAILID, lstErr__DHOADON_EMAILID,
                             smtp, eFromMail, BccEmail, AppVersion, IsSendChuyenDoi, IsSendPdf, !NotSendAttackFile,
                             IsUseQRCode, pathTemplateEmail1, contentTemplateEmail1, contentTemplateEmail1_Subject,
                             templateEmailConfig1, pathTemplateEmail2, contentTemplateEmail2, contentTemplateEmail2_Subject,
-                            templateEmailConfig2, conn, exEmailMessage, ClientId_ExEmail, TenantId_ExEmail, ClientSecret_ExEmail
+                            templateEmailConfig2, conn, exEmailMessage, contentTemplateTNCNHuy, contentTemplateTNCNHuySubject, contentTemplateFileTNCNHuy
                             );
 
                         this.SendMailRowAsync(inp, ref lstAll__DHOADON_EMAILID, ref lstErr__DHOADON_EMAILID);
@@ -362,11 +359,11 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                         }
 
                         /////////////////// SET LẠI TRẠNG THÁI GỬI THÀNH CÔNG CỦA EMAIL
-                        List<string> lstInCorrectId = lstAll__DHOADON_EMAILID.Where(x => !lstErrID.Contains(x)).ToList();
+                        List<string> lstCorrectId = lstAll__DHOADON_EMAILID.Where(x => !lstErrID.Contains(x)).ToList();
 
-                        if (lstInCorrectId.Count > 0 && !IsSendMailWithAsyncMethod)
+                        if (lstCorrectId.Count > 0 && !IsSendMailWithAsyncMethod)
                         {
-                            string DHOADON_EMAILID1 = string.Join(",", lstInCorrectId.Where(x => long.TryParse(x, out _)));
+                            string DHOADON_EMAILID1 = string.Join(",", lstCorrectId.Where(x => long.TryParse(x, out _)));
                             string query2 = "Select * from DHOADON_EMAIL WHERE DHOADON_EMAILID in ({0})";
                             query2 = string.Format(query2, DHOADON_EMAILID1);
                             using (DataSet ds2 = SqlHelper.ExecuteDataset(conn, query2, "DHOADON_EMAIL"))
@@ -379,7 +376,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                                         errorSendMail = 2;
                                     }
 
-                                    foreach (string str in lstInCorrectId)
+                                    foreach (string str in lstCorrectId)
                                     {
                                         DataTable dt = ds2.Tables[0];
                                         DataRow[] drSelect = dt.Select("DHOADON_EMAILID=" + str);
@@ -404,7 +401,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                         }
 
                         lstErrID = null;
-                        lstInCorrectId = null;
+                        lstCorrectId = null;
                         #endregion
                     }
 
@@ -418,9 +415,9 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                     pathTemplateEmail2 = null;
                     contentTemplateEmail2_Subject = null;
                     contentTemplateEmail2 = null;
-                    eMailSignature = null;
-                    eEmailSubject = null;
-                    eEmailBody = null;
+                    eTemplate = null;
+                    eTemplateFile = null;
+                    eTemplateSubject = null;
                     eEmailPwd = null;
                     eHost = null;
                     eFromMail = null;
@@ -498,8 +495,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 subject = "Hóa đơn điện tử số " + SO_HOA_DON + " được gửi từ " + BEN_BAN_TEN_DV + " - MST: " + MA_DV;
                 if (!string.IsNullOrEmpty(contentTemplateSubject))
                 {
-                    string subjectCustom = GetDataFromTemplate(iObj.dr, contentTemplateSubject);
-                    subject = subjectCustom;
+                    subject = GetDataFromTemplate(iObj.dr, contentTemplateSubject);
                 }
 
                 MailMessage eMailMessage = new MailMessage();
@@ -746,8 +742,8 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                     }
                 }
 
-                char[] DemCharArray = new char[] { ',', ';' };
-                string[] toAddress = EMAIL_TO.Trim().Split(DemCharArray).Select(x => x.Trim()).ToArray();
+                char[] splitter = new char[] { ',', ';' };
+                string[] toAddress = EMAIL_TO.Trim().Split(splitter).Select(x => x.Trim()).ToArray();
 
                 foreach (string address in toAddress)
                 {
@@ -782,9 +778,9 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
 
                 if (!string.IsNullOrEmpty(iObj.BccEmail))
                 {
-                    List<string> toAddresses1 = iObj.BccEmail.Trim().Split(DemCharArray).Select(x => x.Trim()).Where(x => !string.IsNullOrEmpty(x)).ToList();
+                    List<string> bccAddresses = iObj.BccEmail.Trim().Split(splitter).Select(x => x.Trim()).Where(x => !string.IsNullOrEmpty(x)).ToList();
 
-                    foreach (var address in toAddresses1)
+                    foreach (var address in bccAddresses)
                     {
                         eMailMessage.Bcc.Add(address);
                     }
@@ -819,8 +815,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 {
                     if(eMailMessage.Attachments.Count == 0)
                     {
-                        var ssasas = "Không có file đính kèm DHOADON_EMAILID=" + DHOADON_EMAILID;
-                        loggerEmail.WriteErrorLog(ssasas);
+                        loggerEmail.WriteErrorLog("Không có file đính kèm DHOADON_EMAILID=" + DHOADON_EMAILID);
                     }
                 }
 

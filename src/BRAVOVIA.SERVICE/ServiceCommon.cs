@@ -125,7 +125,7 @@ namespace BRAVOVIA.SERVICE
             out string ePassword, out bool eSSL, out string eTemplate, out string eTemplateFile,
             out string eTemplateSubject,
             bool isSendByTNCNEmail,
-            out string contentTemplateTNCN,
+            out string contentTemplateTNCNHuy,
             out string contentTemplateSubjectTNCNHuy,
             out string contentTemplateFileTNCNHuy,
             out string bccEmail)
@@ -139,7 +139,7 @@ namespace BRAVOVIA.SERVICE
             eTemplateSubject = "";
             ePort = 25;
             eSSL = true;
-            contentTemplateTNCN = "";
+            contentTemplateTNCNHuy = "";
             contentTemplateSubjectTNCNHuy = "";
             contentTemplateFileTNCNHuy = "";
             bccEmail = "";
@@ -210,7 +210,7 @@ namespace BRAVOVIA.SERVICE
 
                     if (config.Columns.Contains("TNCN_TEMPLATE_HUY"))
                     {
-                        contentTemplateTNCN = Checking.CheckNullString(row["TNCN_TEMPLATE_HUY"]);
+                        contentTemplateTNCNHuy = Checking.CheckNullString(row["TNCN_TEMPLATE_HUY"]);
                     }
 
                     if (config.Columns.Contains("TNCN_SUBJECT_HUY"))
