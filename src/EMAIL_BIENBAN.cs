@@ -42,27 +42,27 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 };
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 int port;
-                string host, from, userName_, pass_, text, filePath, NoiDungTemplate;
+                string host, from, userName, password, template, filePath, subjectTemplate;
                 bool isSSL;
-                List<string> rs__ = new List<string>();
+                List<string> taxCodes = new List<string>();
                 var isConfigTaxcodeInDb = eivConfig.configServiceEmail.IsConfigTaxcodeInDb;                
                 if (isConfigTaxcodeInDb)
                 {
-                    rs__ = GetTaxcodeFromDatabase(eivConfig.configService.ConnectionString);
+                    taxCodes = GetTaxcodeFromDatabase(eivConfig.configService.ConnectionString);
                 }
                 else
                 {
-                    rs__ = eivConfig.configServiceEmail.TaxCode.Trim().Split(new char[] { ',', ';' }).Select(x => x.Trim()).Where(x => !x.Equals("")).ToList();
+                    taxCodes = eivConfig.configServiceEmail.TaxCode.Trim().Split(new char[] { ',', ';' }).Select(x => x.Trim()).Where(x => !x.Equals("")).ToList();
                 }
                 using (SqlConnection connection = new SqlConnection(eivConfig.configService.ConnectionString))
                 {
-                    foreach (var rs_ in rs__)//Duyet cac nhom setup cau hinh cau mail cu the
+                    foreach (var taxCode in taxCodes)//Duyet cac nhom setup cau hinh cau mail cu the
                     {
-                        if (!ServiceCommon.LoadEmailConfigBienBan(eivConfig.configService.ConnectionString, rs_, out host, out port, out from, out userName_, out pass_, out isSSL, out text, out filePath, out NoiDungTemplate))
+                        if (!ServiceCommon.LoadEmailConfigBienBan(eivConfig.configService.ConnectionString, taxCode, out host, out port, out from, out userName, out password, out isSSL, out template, out filePath, out subjectTemplate))
                         {
                             continue;
                         }
-                        string sqlQuery = string.Format(config.SQLQuery, rs_.Replace("'", "''"));
+                        string sqlQuery = string.Format(config.SQLQuery, taxCode.Replace("'", "''"));
                         var emails = SqlHelper.ExecuteDataset(connection, sqlQuery, "DHOADON_EMAIL_BIENBAN").Tables[0];
                         foreach (DataRow dr in emails.Rows)
                         {
@@ -79,13 +79,12 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                                 smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
                                 smtpClient.UseDefaultCredentials = false;
                                 if (Type.GetType("Mono.Runtime") == null) smtpClient.ServicePoint.MaxIdleTime = 1;
-                                smtpClient.Credentials = new NetworkCredential(userName_, pass_);
+                                smtpClient.Credentials = new NetworkCredential(userName, password);
                                 string subject = "";
                                 subject = "Biên bản điện tử số " + dr["SO_HOA_DON"].ToString() + " được gửi từ " + dr["BEN_BAN_TEN_DV"].ToString() + " - MST: " + dr["MA_DV"].ToString();
-                                if (!string.IsNullOrEmpty(NoiDungTemplate))
+                                if (!string.IsNullOrEmpty(subjectTemplate))
                                 {
-                                    string subjectRaw = GetDataFromTemplate(dr, NoiDungTemplate);
-                                    subject = subjectRaw;
+                                    subject = GetDataFromTemplate(dr, subjectTemplate);
                                 }
                                 MailMessage mail = new MailMessage();
                                 mail.Subject = subject;
@@ -100,7 +99,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
 
                                 if (!isTaoHoaDon) continue;
 
-                                StringBuilder sb = new StringBuilder(text);
+                                StringBuilder sb = new StringBuilder(template);
                                 if (Path.GetExtension(filePath).Equals(".html"))
                                 {
                                     CultureInfo provider = new CultureInfo("en-US");
@@ -136,20 +135,20 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                                     mail.Body = XmlToHTMLString(xmlHoaDon, sb.ToString());
                                 }
 
-                                string[] array2 = dr["EMAIL_TO"].ToString().Trim().Split(new char[] { ',', ';' });
-                                foreach (string text5 in array2)
+                                string[] toAddress = dr["EMAIL_TO"].ToString().Trim().Split(new char[] { ',', ';' });
+                                foreach (string address in toAddress)
                                 {
-                                    if (text5.Trim().Length != 0)
+                                    if (address.Trim().Length != 0)
                                     {
                                         try
                                         {
-                                            MailAddress cc = new MailAddress(text5.Trim());
+                                            MailAddress mAddress = new MailAddress(address.Trim());
                                         }
                                         catch
                                         {
                                             continue;
                                         }
-                                        mail.To.Add(text5.Trim());
+                                        mail.To.Add(address.Trim());
                                     }
                                 }
                                 if (mail.To.Count == 0)
@@ -234,16 +233,16 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
 
         private static List<string> GetTaxcodeFromDatabase(string ConnectionString)
         {
-            var rs = new List<string>();
+            var taxCodes = new List<string>();
             using (SqlConnection connection = new SqlConnection(ConnectionString))
             {
-                var rsConfigEmails = "Select MA_DV From SDONVI Where  MA_DV is not null And LTrim(RTrim(MA_DV))<>''";
-                var dt = SqlHelper.ExecuteDataset(connection, System.Data.CommandType.Text, rsConfigEmails).Tables[0];
+                var sqlQuery = "Select MA_DV From SDONVI Where  MA_DV is not null And LTrim(RTrim(MA_DV))<>''";
+                var dt = SqlHelper.ExecuteDataset(connection, System.Data.CommandType.Text, sqlQuery).Tables[0];
                 if (dt != null)
-                    foreach (DataRow row in dt.Rows) rs.Add(Checking.CheckNullString(row["MA_DV"]));
+                    foreach (DataRow row in dt.Rows) taxCodes.Add(Checking.CheckNullString(row["MA_DV"]));
             }
 
-            return rs;
+            return taxCodes;
         }
         public string GetDataFromTemplate(DataRow dr, string NoiDung)
         {
@@ -328,15 +327,15 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 if (dataTable.Rows.Count > 0)
                 {
                     string xmlHoaDon1 = "";
-                    string xmlHoaDon2 = "";
-                    string xmlHoaDon3 = SqlHelper.ExecuteDataset(conn, CommandType.Text, "SELECT FILE_REPORT_XML FROM DPHATHANH_KHOITAO_TEMPLATE WHERE DPHATHANH_KHOITAO_TEMPLATEID = @DPHATHANH_KHOITAO_TEMPLATEID", new SqlParameter[] { new SqlParameter("@DPHATHANH_KHOITAO_TEMPLATEID", dataTable.Rows[0]["DPHATHANH_KHOITAO_TEMPLATEID"].ToString()) }).Tables[0].Rows[0]["FILE_REPORT_XML"].ToString();
+                    string xmlBangKe = "";
+                    string xslTemplate = SqlHelper.ExecuteDataset(conn, CommandType.Text, "SELECT FILE_REPORT_XML FROM DPHATHANH_KHOITAO_TEMPLATE WHERE DPHATHANH_KHOITAO_TEMPLATEID = @DPHATHANH_KHOITAO_TEMPLATEID", new SqlParameter[] { new SqlParameter("@DPHATHANH_KHOITAO_TEMPLATEID", dataTable.Rows[0]["DPHATHANH_KHOITAO_TEMPLATEID"].ToString()) }).Tables[0].Rows[0]["FILE_REPORT_XML"].ToString();
                     if (dataTable.Rows[0]["NOI_DUNG"] != DBNull.Value)
                     {
                         xmlHoaDon1 = Unzip((byte[])dataTable.Rows[0]["NOI_DUNG"]);
                     }
                     if (dataTable.Rows[0]["NOI_DUNG_BANG_KE"] != DBNull.Value)
                     {
-                        xmlHoaDon2 = Unzip((byte[])dataTable.Rows[0]["NOI_DUNG_BANG_KE"]);
+                        xmlBangKe = Unzip((byte[])dataTable.Rows[0]["NOI_DUNG_BANG_KE"]);
                     }
 
                     if (string.IsNullOrEmpty(xmlHoaDon1))
@@ -344,33 +343,33 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                         throw new Exception("Hóa đơn chưa ký số DHOADONID =" + dhoadonid.ToString());
                     }
                     xmlHoaDon = xmlHoaDon1;
-                    int num1 = xmlHoaDon1.IndexOf("?>");
-                    if (num1 > 0 && num1 < 100)
+                    int bomHD = xmlHoaDon1.IndexOf("?>");
+                    if (bomHD > 0 && bomHD < 100)
                     {
-                        xmlHoaDon1 = xmlHoaDon1.Substring(num1 + 2);
+                        xmlHoaDon1 = xmlHoaDon1.Substring(bomHD + 2);
                     }
                     if (xmlHoaDon1.IndexOf("<?xml version=") < 0)
                     {
                         xmlHoaDon1 = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\" ?><?xml-stylesheet type='text/xsl' href='mau_hoadon.xslt' ?>" + xmlHoaDon1;
                     }
-                    if (!string.IsNullOrEmpty(xmlHoaDon2))
+                    if (!string.IsNullOrEmpty(xmlBangKe))
                     {
-                        int num2 = xmlHoaDon2.IndexOf("?>");
-                        if (num2 >= 0 && num2 < 100)
+                        int bomBK = xmlBangKe.IndexOf("?>");
+                        if (bomBK >= 0 && bomBK < 100)
                         {
-                            xmlHoaDon2 = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\" ?><?xml-stylesheet type='text/xsl' href='mau_hoadon.xslt' ?>" + xmlHoaDon2.Substring(num2 + 2);
+                            xmlBangKe = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\" ?><?xml-stylesheet type='text/xsl' href='mau_hoadon.xslt' ?>" + xmlBangKe.Substring(bomBK + 2);
                         }
                         else
                         {
-                            xmlHoaDon2 = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\" ?><?xml-stylesheet type='text/xsl' href='mau_hoadon.xslt' ?>" + xmlHoaDon2;
+                            xmlBangKe = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"no\" ?><?xml-stylesheet type='text/xsl' href='mau_hoadon.xslt' ?>" + xmlBangKe;
                         }
-                        xmlHoaDon2 = xmlHoaDon2.Replace("<inv:viewData>", "<inv:viewData><inv:printType>BK</inv:printType>");
+                        xmlBangKe = xmlBangKe.Replace("<inv:viewData>", "<inv:viewData><inv:printType>BK</inv:printType>");
                     }
                     string noiDungXMLChuyenDoi = "";
                     if (isChuyenDoi) noiDungXMLChuyenDoi = xmlHoaDon1.Replace("</inv:invoice>", "<inv:viewData><inv:printFlag>true</inv:printFlag></inv:viewData> </inv:invoice>");
 
                     int orient = 0, pageSize = 4;
-                    XmlReader reader = XmlReader.Create(new StringReader(xmlHoaDon3));
+                    XmlReader reader = XmlReader.Create(new StringReader(xslTemplate));
 
                     XslCompiledTransform xsl = new XslCompiledTransform();
                     xsl.Load(reader);
@@ -391,13 +390,13 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
 
                         mail.Attachments.Add(fileAtt);
 
-                        if (!string.IsNullOrEmpty(xmlHoaDon2))
+                        if (!string.IsNullOrEmpty(xmlBangKe))
                         {
 
                             using (StringWriter writer1 = new StringWriter())
                             {
                                 XmlDocument doc1 = new XmlDocument();
-                                doc1.LoadXml(xmlHoaDon2);
+                                doc1.LoadXml(xmlBangKe);
 
                                 xsl.Transform(doc1, null, writer1);
                                 sHTML = writer1.ToString();
@@ -415,12 +414,12 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                                 MemoryStream streamContent = new MemoryStream(Encoding.UTF8.GetBytes(xmlHoaDon1));
                                 zip.AddEntry(dataTable.Rows[0]["SO_HOA_DON"].ToString() + ".xml", "", streamContent);
 
-                                if (!string.IsNullOrEmpty(xmlHoaDon2))
+                                if (!string.IsNullOrEmpty(xmlBangKe))
                                 {
-                                    MemoryStream streamBangKe = new MemoryStream(Encoding.UTF8.GetBytes(xmlHoaDon2));
+                                    MemoryStream streamBangKe = new MemoryStream(Encoding.UTF8.GetBytes(xmlBangKe));
                                     zip.AddEntry("BangKe.xml", "", streamBangKe);
                                 }
-                                MemoryStream streamTemplate = new MemoryStream(Encoding.UTF8.GetBytes(xmlHoaDon3));
+                                MemoryStream streamTemplate = new MemoryStream(Encoding.UTF8.GetBytes(xslTemplate));
                                 zip.AddEntry("mau_hoadon.xslt", "", streamTemplate);
 
                                 var memoryStreamZip = new MemoryStream();
@@ -460,16 +459,16 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 }
                 using (GZipStream stream = new GZipStream(new MemoryStream(content), CompressionMode.Decompress))
                 {
-                    byte[] array = new byte[4096];
+                    byte[] buffer = new byte[4096];
                     using (MemoryStream memoryStream = new MemoryStream())
                     {
                         int count = 0;
                         do
                         {
-                            count = stream.Read(array, 0, 4096);
+                            count = stream.Read(buffer, 0, 4096);
                             if (count > 0)
                             {
-                                memoryStream.Write(array, 0, count);
+                                memoryStream.Write(buffer, 0, count);
                             }
                         }
                         while (count > 0);
