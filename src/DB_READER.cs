@@ -225,7 +225,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                     {
                         throw ex;
                     }
-                    strXML = strXML.Replace("picBarCode.png", strBase64Image.ToString());
+                    strXML = strXML.Replace("picBarCode.png", strBase64Image);
                 }
                 XmlReader reader = System.Xml.XmlReader.Create(new System.IO.StringReader(strXML));
                 XslCompiledTransform xslt = new XslCompiledTransform();
@@ -368,7 +368,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                     {
                         throw ex;
                     }
-                    strXML = strXML.Replace("picBarCode.png", strBase64Image.ToString());
+                    strXML = strXML.Replace("picBarCode.png", strBase64Image);
                 }
                 XmlReader reader = System.Xml.XmlReader.Create(new System.IO.StringReader(strXML));
                 XslCompiledTransform xslt = new XslCompiledTransform();

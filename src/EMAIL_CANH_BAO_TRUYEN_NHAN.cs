@@ -58,7 +58,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                 {
                     return sslPolicyErrors == SslPolicyErrors.None;
                 };
-                ServicePointManager.SecurityProtocol = (SecurityProtocolType)((SecurityProtocolType.Tls | (SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12)));
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                 using (SqlConnection sqlConn = new SqlConnection(eivConfig.configService.ConnectionString))
                 {
 

@@ -64,7 +64,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                         {
                             return sslPolicyErrors == SslPolicyErrors.None;
                         };
-                        ServicePointManager.SecurityProtocol = (SecurityProtocolType)((SecurityProtocolType.Tls | (SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12)));
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                         using (SqlConnection sqlConn = new SqlConnection(eivConfig.configService.ConnectionString))
                         {
@@ -144,7 +144,7 @@ namespace BRAVOVIA.SERVICE.MultipleInstanceService
                             string body = "Mst " + checkTaxcode + " có cks sắp hết hạn cần gia hạn để đảm bảo không gián đoạn quá trình xuất hóa đơn. /n ";
                             for (int i = 0; i < Seri.Count; i++)
                             {
-                                body += " Seri: " + Seri[i].ToString() + " ngày hết hạn: " + ExpireDate[i].ToString() + "/n";
+                                body += " Seri: " + Seri[i] + " ngày hết hạn: " + ExpireDate[i] + "/n";
                             }
                             body = body.Replace("/n", Environment.NewLine);
                             mail.Body = body;
